@@ -4,7 +4,7 @@ namespace EmoDownloader;
 
 public partial class MainWindow : Window
 {
-    private string? _installedVersion;
+    private InstallResult? _installResult;
 
     public MainWindow()
     {
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
         if (result != null)
         {
-            _installedVersion = result.Version;
+            _installResult = result;
             BtnLaunch.Visibility = Visibility.Visible;
             MainProgress.Value = 100;
             MainProgress.IsIndeterminate = false;
@@ -172,14 +172,9 @@ public partial class MainWindow : Window
 
     private void BtnLaunch_Click(object sender, RoutedEventArgs e)
     {
-        string installPath = TxtPath.Text.Trim();
-        // "?" stands in when nothing is selected.
-        string version = CmbVersion.SelectedItem as string ?? "?";
-
-        // Rebuilds the result from the current path box and selection rather than from the
-        // finished install, so editing either one after installing changes what gets launched.
-        var result = new InstallResult(version, installPath, Path.Combine(installPath, "Client"));
-        EnvironmentInstaller.LaunchGame(result);
+        // Launches the last finished install, whatever the path box and selection show now; the
+        // button is visible only after an install succeeded.
+        EnvironmentInstaller.LaunchGame(_installResult!);
     }
 
     #endregion
