@@ -5,7 +5,7 @@ namespace EmoDownloader.Tests;
 
 /// <summary>
 /// Drives VersionHelper and EnvironmentInstaller against the stand-in server. One class, so the
-/// tests that change EMO_SERVER_URL never run beside the others.
+/// test that changes EMO_SERVER_URL never runs beside the others.
 /// </summary>
 public class DownloaderTests : IClassFixture<StubServer>
 {
