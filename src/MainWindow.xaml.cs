@@ -72,9 +72,8 @@ public partial class MainWindow : Window
     {
         if (CmbVersion.SelectedItem is string ver)
         {
-            string base_ = EnvironmentInstaller.DefaultBasePath;
             // Each selection overwrites any path the user typed or browsed.
-            TxtPath.Text = Path.Combine(base_, $"客户端{ver}");
+            TxtPath.Text = Path.Combine(EnvironmentInstaller.DefaultBasePath, $"客户端{ver}");
         }
     }
 
